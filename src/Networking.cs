@@ -52,4 +52,17 @@ namespace MultiAbilitySlots
             return false;
         }
     }
+
+    internal static partial class Rt
+    {
+        // Sends one of our packets to every connected online peer; with no manager or no peers
+        // nothing is sent.
+        internal static void SendPacket(byte[] data)
+        {
+            SteamManager manager = SteamManager.instance;
+            if (manager == null || manager.connectedPlayers == null) return;
+            foreach (SteamConnection peer in manager.connectedPlayers)
+                if (peer != null) peer.connection.SendMessage(data, SendType.Reliable);
+        }
+    }
 }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace MultiAbilitySlots
@@ -23,5 +25,45 @@ namespace MultiAbilitySlots
     {
         internal CharacterSelectBox Box;
         internal int Index;
+    }
+
+    // The plug-in's config entries, bound in MultiAbilityPlugin.Awake.
+    internal static class Cfg
+    {
+        internal static ConfigEntry<int>   Extra;
+        internal static ConfigEntry<int>   HudColumns;
+        internal static ConfigEntry<float> HudSpacing;
+        internal static ConfigEntry<bool>  ShowCountButton;
+    }
+
+    /// <summary>
+    /// What BeforeMidGameSetPlayer changed for vanilla SetPlayer, so RestoreMidGameSetPlayer can
+    /// put it back.
+    /// </summary>
+    internal sealed class MidGameState
+    {
+        internal Settings        Settings;
+        internal FieldInfo       RawAbilityCountField;
+        internal int             RawAbilityCount;
+        internal bool            ChangedRawAbilityCount;
+        internal RectTransform[] FullCircles;
+    }
+
+    // Per-AbilitySelectController bookkeeping of the circles' lift while the selector is open.
+    internal sealed class LossCircleLiftState : MonoBehaviour
+    {
+        internal bool            Applied;
+        internal RectTransform[] Circles;
+        internal Vector2[]       BasePositions;
+        internal Vector2[]       ShiftedPositions;
+    }
+
+    // Per-AbilitySelectController bookkeeping of the selector arrow's lift.
+    internal sealed class LossArrowLiftState : MonoBehaviour
+    {
+        internal bool          Applied;
+        internal RectTransform ArrowRoot;
+        internal Vector2       ArrowBase;
+        internal Vector2       ArrowShifted;
     }
 }
