@@ -48,6 +48,7 @@ public sealed class PluginHost
         Cfg.ShowCountButton.Value = true;
         Cfg.Extra.Value = extras;
         // Past the plug-in's 0.5 s poll, so it sees that no match is on, and past any toast.
+        Engine.Frame();
         Engine.Frame(3f);
         Chainloader.LogLines.Clear();
         return Screens.AbilityIcons();
