@@ -120,6 +120,8 @@ public class OnlineTests
         Rt.AllIcons = icons;
         session.SpawnPlayers();
         Assert.Equal("Revive", remote.Abilities[3].name);
+        // The local player's own pick is recorded at spawn.
+        Assert.Equal(1, Rt.OnlineChoices[1]);
     }
 
     [Fact]
