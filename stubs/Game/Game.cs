@@ -29,7 +29,6 @@ namespace BoplFixedMath
         public static Fix operator -(Fix a, Fix b) { return new Fix { raw = a.raw - b.raw }; }
         public static bool operator <=(Fix a, Fix b) { return a.raw <= b.raw; }
         public static bool operator >=(Fix a, Fix b) { return a.raw >= b.raw; }
-        public override string ToString() { return ((float)this).ToString(); }
     }
 }
 

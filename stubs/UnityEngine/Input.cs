@@ -11,7 +11,6 @@ namespace UnityEngine.InputSystem
     {
         public string name;
         public InputDevice device;
-        public override string ToString() { return name; }
     }
 
     public class InputDevice
