@@ -35,6 +35,18 @@ public class OnlineTests
             SteamManager.instance.connectedPlayers.Add(new SteamConnection { connection = new Connection { Id = i } });
     }
 
+    // An online match of local player 1 and remote player 2 (Steam id 222).
+    static GameSessionHandler OnlineMatch(out NamedSpriteList icons, out Player local, out Player remote)
+    {
+        icons = PluginHost.Fresh(2);
+        GameLobby.isOnlineGame = true;
+        local = Screens.KeyboardPlayer(1, icons);
+        remote = Screens.KeyboardPlayer(2, icons);
+        remote.IsLocalPlayer = false;
+        remote.steamId = new SteamId { Value = 222 };
+        return Screens.Match(icons, local, remote);
+    }
+
     [Fact]
     public void OnlineAndInReplaysEveryPartUsesOneExtra()
     {
@@ -89,13 +101,7 @@ public class OnlineTests
     [Fact]
     public void ReceivedPicksCountOnlyFromTheirOwnPlayersSteamId()
     {
-        var icons = PluginHost.Fresh(2);
-        GameLobby.isOnlineGame = true;
-        var local = Screens.KeyboardPlayer(1, icons);
-        var remote = Screens.KeyboardPlayer(2, icons);
-        remote.IsLocalPlayer = false;
-        remote.steamId = new SteamId { Value = 222 };
-        var session = Screens.Match(icons, local, remote);
+        var session = OnlineMatch(out NamedSpriteList icons, out Player local, out Player remote);
         var socket = new SteamSocket();
 
         Receive(socket, 999, Choice(2, 6));
@@ -127,12 +133,7 @@ public class OnlineTests
     [Fact]
     public void TheFirstExtraTravelsInTheSelectBitOnline()
     {
-        var icons = PluginHost.Fresh(2);
-        GameLobby.isOnlineGame = true;
-        var local = Screens.KeyboardPlayer(1, icons);
-        var remote = Screens.KeyboardPlayer(2, icons);
-        remote.IsLocalPlayer = false;
-        Screens.Match(icons, local, remote);
+        OnlineMatch(out NamedSpriteList icons, out Player local, out Player remote);
         var host = new Host();
         Assert.False(host.CurrentInputAsPacket(1).select);
         Engine.Press(Mouse.current.middleButton);
