@@ -1448,9 +1448,11 @@ namespace MultiAbilitySlots
                 AppendExtraIndicators(clone, cloneSprites);
                 EnsureCooldownArray(clone);
                 var cloneCooldowns = GetField<BoplFixedMath.Fix[]>(clone, "abilityCooldownTimers");
+                var sourceAbilities = GetField<List<AbilityMonoBehaviour>>(source, "abilities");
                 for (int i = 0; i < clonedAbilities.Count; i++)
                 {
-                    AbilityMonoBehaviour ability = clonedAbilities[i];
+                    // The player's ReviveInstance is the source's ability, not the new copy.
+                    AbilityMonoBehaviour ability = sourceAbilities != null && sourceAbilities.Count > sourceListIndexes[i] ? sourceAbilities[sourceListIndexes[i]] : null;
                     Revive revive = ability == null ? null : ability.GetComponent<Revive>();
                     if (revive != null && player != null && player.ReviveInstance != null && revive.GetInstanceID() == player.ReviveInstance.GetInstanceID() && cloneCooldowns != null && cloneCooldowns.Length > sourceListIndexes[i])
                         cloneCooldowns[sourceListIndexes[i]] = BoplFixedMath.Fix.Zero;

@@ -13,13 +13,13 @@ public class MatchTests
     static List<AbilityMonoBehaviour> Abilities(SlimeController c) { return Rt.GetField<List<AbilityMonoBehaviour>>(c, "abilities"); }
     static Fix[] Cooldowns(SlimeController c) { return Rt.GetField<Fix[]>(c, "abilityCooldownTimers"); }
 
-    // A match for a keyboard player who picked abilities 5 and 7 for his two extras.
-    static SlimeController Spawn(out Player player, out NamedSpriteList icons)
+    // A match for a keyboard player who picked abilities 5 and 7 (or another second) for his two extras.
+    static SlimeController Spawn(out Player player, out NamedSpriteList icons, int second = 7)
     {
         icons = PluginHost.Fresh(2);
         Rt.AllIcons = icons;
         Rt.ChoicesFor(-1)[0] = 5;
-        Rt.ChoicesFor(-1)[1] = 7;
+        Rt.ChoicesFor(-1)[1] = second;
         player = Screens.KeyboardPlayer(1, icons);
         var session = Screens.Match(icons, player);
         session.SpawnPlayers();
@@ -131,18 +131,20 @@ public class MatchTests
     [Fact]
     public void ARevivedCloneGetsTheExtrasBack()
     {
-        var controller = Spawn(out Player player, out NamedSpriteList icons);
+        var controller = Spawn(out Player player, out NamedSpriteList icons, 6);
         var sourceAbilities = Abilities(controller);
+        player.ReviveInstance = sourceAbilities[4].GetComponent<Revive>();
         var clone = PlayerCollision.SpawnClone(player, controller, Vec2.zero);
         Assert.Same(sourceAbilities, Abilities(controller));
         Assert.Equal(5, controller.AbilityReadyIndicators.Length);
         var cloned = Abilities(clone);
-        Assert.Equal(new[] { "Blink(Clone)", "Spike(Clone)" }, cloned.Skip(3).Select(a => a.name));
+        Assert.Equal(new[] { "Blink(Clone)", "Revive(Clone)" }, cloned.Skip(3).Select(a => a.name));
         Assert.DoesNotContain(sourceAbilities[3], cloned);
         Assert.False(cloned[4].gameObject.activeSelf);
         Assert.Equal(5, clone.AbilityReadyIndicators.Length);
-        Assert.Same(icons.GetSprite(7), clone.AbilityReadyIndicators[4].GetPrimarySprite());
-        Assert.Equal(5, Cooldowns(clone).Length);
+        Assert.Same(icons.GetSprite(6), clone.AbilityReadyIndicators[4].GetPrimarySprite());
+        // The extra that is the player's ReviveInstance starts ready; the other waits.
+        Assert.Equal(new[] { -1.5f, 0f }, Cooldowns(clone).Skip(3).Select(f => (float)f));
 
         var icons3 = PluginHost.Fresh(2);
         var plain = Screens.KeyboardPlayer(2, icons3);
