@@ -1413,10 +1413,9 @@ namespace MultiAbilitySlots
                 if (cloneAbilities == null) { cloneAbilities = new List<AbilityMonoBehaviour>(); SetField(clone, "abilities", cloneAbilities); }
 
                 Sprite[] cloneSprites = new Sprite[extraCount];
-                // Records the loadout index of each created ability, since skipped slots make
-                // clonedAbilities shorter than extraCount.
+                // Records the loadout index of each created ability, since skipped slots leave
+                // fewer of them than extraCount.
                 var sourceListIndexes = new List<int>();
-                var clonedAbilities = new List<AbilityMonoBehaviour>();
                 for (int i = 0; i < extraCount; i++)
                 {
                     int listIndex = VanillaAbilities + i;
@@ -1442,14 +1441,13 @@ namespace MultiAbilitySlots
                     instance.SetActive(false);
                     AbilityMonoBehaviour ability = instance.GetComponent<AbilityMonoBehaviour>();
                     cloneAbilities.Add(ability);
-                    clonedAbilities.Add(ability);
                     sourceListIndexes.Add(listIndex);
                 }
                 AppendExtraIndicators(clone, cloneSprites);
                 EnsureCooldownArray(clone);
                 var cloneCooldowns = GetField<BoplFixedMath.Fix[]>(clone, "abilityCooldownTimers");
                 var sourceAbilities = GetField<List<AbilityMonoBehaviour>>(source, "abilities");
-                for (int i = 0; i < clonedAbilities.Count; i++)
+                for (int i = 0; i < sourceListIndexes.Count; i++)
                 {
                     // The player's ReviveInstance is the source's ability, not the new copy.
                     AbilityMonoBehaviour ability = sourceAbilities != null && sourceAbilities.Count > sourceListIndexes[i] ? sourceAbilities[sourceListIndexes[i]] : null;
