@@ -1526,6 +1526,9 @@ namespace MultiAbilitySlots
         {
             if (state == null) return;
             if (state.FullCircles != null) SetField(selector, "Circles", state.FullCircles);
+            // Put back once only: the Finalizer's second call must not undo the rows that
+            // SetupMidGameSelector built in between.
+            state.FullCircles = null;
             if (state.ChangedRawAbilityCount && state.Settings != null && state.RawAbilityCountField != null)
             {
                 try { state.RawAbilityCountField.SetValue(state.Settings, state.RawAbilityCount); }

@@ -189,8 +189,8 @@ namespace MultiAbilitySlots
 
         private static Exception Finalizer(SlimeController slimeContToRevive, Exception __exception, CloneState __state)
         {
-            // Only reached after an exception. __state is only set when slimeContToRevive is
-            // non-null.
+            // Also runs after a successful Postfix, which has already put the same lists back.
+            // __state is only set when slimeContToRevive is non-null.
             if (__state != null && slimeContToRevive != null)
             {
                 Rt.SetField(slimeContToRevive, "abilities", __state.Abilities);

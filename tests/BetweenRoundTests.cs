@@ -46,6 +46,12 @@ public class BetweenRoundTests
         Assert.Throws<NullReferenceException>(() => selector.SetPlayer(player));
         Assert.Equal(5, Settings.instance.numberOfAbilities);
         Assert.Equal(5, selector.Circles.Length);
+        // Set up again for a player with one extra: four rows stay, none left over from before.
+        var fewer = Screens.KeyboardPlayer(3, icons);
+        fewer.Abilities.Add(icons.sprites[5].associatedGameObject);
+        fewer.AbilityIcons.Add(icons.GetSprite(5));
+        selector.SetPlayer(fewer);
+        Assert.Equal(4, selector.Circles.Length);
 
         var plain = Screens.KeyboardPlayer(2, icons);
         var vanilla = Screens.MidGameSelector(icons).abilityCirclesParent;
