@@ -181,11 +181,11 @@ namespace MultiAbilitySlots
             }
             // Example: [A, B, C] with after = B gives [A, B, item, C], and an unknown after gives
             // [A, B, C, item]. item is inserted even when null.
-            var fixedArray = new AnimateInOutUI[source.Length + 1];
-            for (int i = 0; i < index; i++) fixedArray[i] = source[i];
-            fixedArray[index] = item;
-            for (int i = index; i < source.Length; i++) fixedArray[i + 1] = source[i];
-            return fixedArray;
+            var inserted = new AnimateInOutUI[source.Length + 1];
+            for (int i = 0; i < index; i++) inserted[i] = source[i];
+            inserted[index] = item;
+            for (int i = index; i < source.Length; i++) inserted[i + 1] = source[i];
+            return inserted;
         }
 
         internal static bool EventCalls(UnityEvent callback, string methodName)
@@ -345,8 +345,7 @@ namespace MultiAbilitySlots
                 var imagesToDisable = GetField<List<Image>>(box, "imagesToDisable");
                 var animators = GetField<AnimateInOutUI[]>(box, "animateSelectables");
 
-                var oldSelector = base3[2].GetComponent<AnimateInOutUI>();
-                AnimateInOutUI lastAnimator = oldSelector;
+                AnimateInOutUI lastAnimator = base3[2].GetComponent<AnimateInOutUI>();
 
                 for (int i = 0; i < n; i++)
                 {
@@ -437,8 +436,8 @@ namespace MultiAbilitySlots
                 {
                     // Squares that existed before keep their pick. New ones start with the third
                     // vanilla slot's pick.
-                    int vanilla = i < ownedBefore.Count ? ownedBefore[i] : base3[2].SelectedIndex;
-                    st.Extras[i].Select(vanilla);
+                    int pick = i < ownedBefore.Count ? ownedBefore[i] : base3[2].SelectedIndex;
+                    st.Extras[i].Select(pick);
                     BoxesBySlot[st.Extras[i].GetInstanceID()] = new SlotRef { Box = box, Index = i };
                     InstallSlotPointer(box, st.Extras[i]);
                 }
@@ -809,11 +808,11 @@ namespace MultiAbilitySlots
             if (!Choices.TryGetValue(key, out col) || col == null || col.Length < 6)
             {
                 // Grow a shorter array to 6, keeping any choices already made
-                var fixedArray = new int[6];
+                var grown = new int[6];
                 // Defaults depend on AllIcons at the moment the array is grown.
-                for (int i = 0; i < fixedArray.Length; i++) fixedArray[i] = col != null && i < col.Length ? col[i] : DefaultChoice(i);
-                Choices[key] = fixedArray;
-                col = fixedArray;
+                for (int i = 0; i < grown.Length; i++) grown[i] = col != null && i < col.Length ? col[i] : DefaultChoice(i);
+                Choices[key] = grown;
+                col = grown;
             }
             return col;
         }
@@ -918,10 +917,10 @@ namespace MultiAbilitySlots
             InputControl[] vanilla = player.CustomKeyBinding;
             // Length is extraCount + 8: the extras first, then the vanilla bindings. Two extras
             // give [e0, e1, v0..v7]. Missing vanilla entries stay null.
-            InputControl[] fixedArray = new InputControl[extraCount + 8];
-            for (int i = 0; i < extraCount; i++) fixedArray[i] = ControlForPlayer(player, i);
-            for (int i = 0; i < 8; i++) fixedArray[extraCount + i] = vanilla != null && vanilla.Length > i ? vanilla[i] : null;
-            return fixedArray;
+            InputControl[] ordered = new InputControl[extraCount + 8];
+            for (int i = 0; i < extraCount; i++) ordered[i] = ControlForPlayer(player, i);
+            for (int i = 0; i < 8; i++) ordered[extraCount + i] = vanilla != null && vanilla.Length > i ? vanilla[i] : null;
+            return ordered;
         }
 
         // Drops the extras block again, leaving the 8 vanilla bindings
@@ -929,10 +928,10 @@ namespace MultiAbilitySlots
         {
             // Arrays of eight or fewer are treated as already vanilla and returned unchanged.
             if (ordered == null || ordered.Length <= 8) return ordered;
-            InputControl[] fixedArray = new InputControl[8];
+            InputControl[] vanilla = new InputControl[8];
             // ordered must hold at least extraCount + 8 entries.
-            for (int i = 0; i < 8; i++) fixedArray[i] = ordered[extraCount + i];
-            return fixedArray;
+            for (int i = 0; i < 8; i++) vanilla[i] = ordered[extraCount + i];
+            return vanilla;
         }
 
         // Clones the first row and places the copy one row-step above it
@@ -1046,13 +1045,13 @@ namespace MultiAbilitySlots
             if (button == null) return;
             // Rows to label come from the extended keyboard/mouse list.
             int extraCount = ExtraRowsInMenu(button);
-            string[] keyboard = GetField<string[]>(button, "keyListGamepad_spaced");
+            string[] pad = GetField<string[]>(button, "keyListGamepad_spaced");
             string[] mouse = GetField<string[]>(button, "KeyListKeyboardMouse_spaced");
             for (int i = 0; i < extraCount; i++)
             {
                 // Only lists that already hold the extras plus eight vanilla rows are relabelled.
                 // The extras sit in the first positions.
-                if (keyboard != null && keyboard.Length > 8 + i) keyboard[i] = SlotLabel(i);
+                if (pad != null && pad.Length > 8 + i) pad[i] = SlotLabel(i);
                 if (mouse != null && mouse.Length > 8 + i) mouse[i] = SlotLabel(i);
             }
         }
@@ -1704,24 +1703,24 @@ namespace MultiAbilitySlots
             if (circles == null || circles.Length < VanillaAbilities + 1) return;
             var existing = GetField<Vector2[]>(controller, "abilityListOriginalPositions");
             if (existing != null && existing.Length >= circles.Length) return;
-            var fixedArray = new Vector2[circles.Length];
-            int known = existing == null ? 0 : Math.Min(existing.Length, fixedArray.Length);
-            for (int i = 0; i < known; i++) fixedArray[i] = existing[i];
-            for (int i = known; i < fixedArray.Length; i++)
+            var positions = new Vector2[circles.Length];
+            int known = existing == null ? 0 : Math.Min(existing.Length, positions.Length);
+            for (int i = 0; i < known; i++) positions[i] = existing[i];
+            for (int i = known; i < positions.Length; i++)
             {
                 if (i >= VanillaAbilities)
                 {
                     // Extra positions continue the last saved step. Example: saved y 0, -60 and
                     // -120 give -180 for the fourth. A zero step falls back to the circles'
                     // current spacing.
-                    Vector2 step = fixedArray[i - 1] - fixedArray[i - 2];
+                    Vector2 step = positions[i - 1] - positions[i - 2];
                     if (step.sqrMagnitude < 0.0001f && circles[i - 1] != null && circles[i - 2] != null)
                         step = circles[i - 1].anchoredPosition - circles[i - 2].anchoredPosition;
-                    fixedArray[i] = fixedArray[i - 1] + step;
+                    positions[i] = positions[i - 1] + step;
                 }
-                else fixedArray[i] = circles[i] == null ? Vector2.zero : circles[i].anchoredPosition;
+                else positions[i] = circles[i] == null ? Vector2.zero : circles[i].anchoredPosition;
             }
-            SetField(controller, "abilityListOriginalPositions", fixedArray);
+            SetField(controller, "abilityListOriginalPositions", positions);
         }
 
         // Lifts the between-round circles and their saved positions, once per selector
