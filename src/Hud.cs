@@ -10,8 +10,8 @@ namespace MultiAbilitySlots
         private static bool Prefix(Player __instance, int index012, ref bool __result)
         {
             // Indices 0 to 2 stay vanilla. Index 3 maps to extra 0 and index 4 to extra 1.
-            if (index012 < 3) return true;
-            __result = Rt.ExtraInputHeld(__instance, index012 - 3);
+            if (index012 < Rt.VanillaAbilities) return true;
+            __result = Rt.ExtraInputHeld(__instance, index012 - Rt.VanillaAbilities);
             return false;
         }
     }

@@ -112,7 +112,7 @@ namespace MultiAbilitySlots
             if (next == current) { Toast("Extra abilities: " + current + (delta > 0 ? " (maximum)" : " (minimum)")); return; }
 
             Rt.SetExtraCount(next);
-            Toast("Extra abilities: " + next + "  (total " + (3 + next) + ")");
+            Toast("Extra abilities: " + next + "  (total " + (Rt.VanillaAbilities + next) + ")");
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace MultiAbilitySlots
                 else
                 {
                     int n = Cfg.Extra.Value;
-                    GUILayout.Label("Extra abilities: " + n + "  (total " + (3 + n) + ")   F7 / F8, F9 hides");
+                    GUILayout.Label("Extra abilities: " + n + "  (total " + (Rt.VanillaAbilities + n) + ")   F7 / F8, F9 hides");
                     GUILayout.BeginHorizontal();
                     if (GUILayout.Button("-", GUILayout.Height(28f))) Change(-1);
                     if (GUILayout.Button("+", GUILayout.Height(28f))) Change(+1);

@@ -32,7 +32,7 @@ namespace MultiAbilitySlots
             // Keep the cooldown array aligned with every ability list the game can build.
             var abilities = Rt.GetField<System.Collections.Generic.List<AbilityMonoBehaviour>>(__instance, "abilities");
             // A list of three is vanilla and needs no resizing.
-            if (abilities != null && abilities.Count > 3) Rt.EnsureCooldownArray(__instance);
+            if (abilities != null && abilities.Count > Rt.VanillaAbilities) Rt.EnsureCooldownArray(__instance);
         }
     }
 

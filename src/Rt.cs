@@ -317,7 +317,7 @@ namespace MultiAbilitySlots
                 if (!SlotsByBox.TryGetValue(boxKey, out st) || st == null)
                 {
                     st = new BoxState { Box = box };
-                    for (int b = 0; b < 3; b++)
+                    for (int b = 0; b < VanillaAbilities; b++)
                     {
                         st.VanillaScales[b] = base3[b].transform.localScale;
                         st.Targets[b] = vanillaTargets != null && vanillaTargets.Length > b ? vanillaTargets[b] : 0f;
@@ -333,12 +333,12 @@ namespace MultiAbilitySlots
                 // call.
                 RemoveExtras(st);
 
-                int totalSlots = 3 + n;
+                int totalSlots = VanillaAbilities + n;
                 float newFactor = SpacingFactor(totalSlots);
                 // With up to four slots the vanilla squares shrink to 0.76 of their size. With
                 // five slots the scale is 0.76 * 0.585 / 0.78 = 0.57.
                 float squeeze = 0.76f * Mathf.Min(1f, newFactor / 0.78f);
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < VanillaAbilities; i++)
                     base3[i].transform.localScale = st.VanillaScales[i] * squeeze;
 
                 var arrowSeparations = GetField<List<Vector2>>(box, "arrow_Separation_YPos");
@@ -398,7 +398,7 @@ namespace MultiAbilitySlots
                 // the array.
                 SetField(box, "animateSelectables", animators);
 
-                if (vanillaTargets != null && vanillaTargets.Length >= 3)
+                if (vanillaTargets != null && vanillaTargets.Length >= VanillaAbilities)
                 {
                     // Half the span from the first to the third vanilla target is the vanilla step
                     // between neighbouring slots. Its sign carries the column's direction.
@@ -418,10 +418,10 @@ namespace MultiAbilitySlots
                         // Example: vanilla targets 100 and -100 give center 0 and step -100. With
                         // two extras the factor is 0.585 and the step -58.5, so the five slots
                         // land at 117, 58.5, 0, -58.5 and -117.
-                        float target = center + newOffset * (3 + i - (totalSlots - 1) * 0.5f);
+                        float target = center + newOffset * (VanillaAbilities + i - (totalSlots - 1) * 0.5f);
                         AdjustAnimationTarget(st.Extras[i], oldAnchorTarget, target);
                     }
-                    for (int i = 0; i < 3; i++)
+                    for (int i = 0; i < VanillaAbilities; i++)
                     {
                         float target = center + newOffset * (i - (totalSlots - 1) * 0.5f);
                         AdjustAnimationTarget(base3[i], st.Targets[i], target);
@@ -917,9 +917,9 @@ namespace MultiAbilitySlots
             InputControl[] vanilla = player.CustomKeyBinding;
             // Length is extraCount + 8: the extras first, then the vanilla bindings. Two extras
             // give [e0, e1, v0..v7]. Missing vanilla entries stay null.
-            InputControl[] ordered = new InputControl[extraCount + 8];
+            InputControl[] ordered = new InputControl[extraCount + VanillaBindings];
             for (int i = 0; i < extraCount; i++) ordered[i] = ControlForPlayer(player, i);
-            for (int i = 0; i < 8; i++) ordered[extraCount + i] = vanilla != null && vanilla.Length > i ? vanilla[i] : null;
+            for (int i = 0; i < VanillaBindings; i++) ordered[extraCount + i] = vanilla != null && vanilla.Length > i ? vanilla[i] : null;
             return ordered;
         }
 
@@ -927,10 +927,10 @@ namespace MultiAbilitySlots
         internal static InputControl[] ToVanillaBindingOrder(InputControl[] ordered, int extraCount)
         {
             // Arrays of eight or fewer are treated as already vanilla and returned unchanged.
-            if (ordered == null || ordered.Length <= 8) return ordered;
-            InputControl[] vanilla = new InputControl[8];
+            if (ordered == null || ordered.Length <= VanillaBindings) return ordered;
+            InputControl[] vanilla = new InputControl[VanillaBindings];
             // ordered must hold at least extraCount + 8 entries.
-            for (int i = 0; i < 8; i++) vanilla[i] = ordered[extraCount + i];
+            for (int i = 0; i < VanillaBindings; i++) vanilla[i] = ordered[extraCount + i];
             return vanilla;
         }
 
@@ -968,7 +968,7 @@ namespace MultiAbilitySlots
             string[] keys = GetField<string[]>(button, "KeyListKeyboardMouse");
             // Entries of the keyboard/mouse key list beyond eight count as extra rows; a missing
             // list gives zero.
-            return keys == null ? 0 : Math.Max(0, keys.Length - 8);
+            return keys == null ? 0 : Math.Max(0, keys.Length - VanillaBindings);
         }
         internal static void PrepareKeyBindMenu(KeyBindButton button)
         {
@@ -978,7 +978,7 @@ namespace MultiAbilitySlots
                 string[] pad = GetField<string[]>(button, "KeyListGamePad");
                 string[] mouse = GetField<string[]>(button, "KeyListKeyboardMouse");
                 // Already extended: don't add the rows twice
-                if (pad == null || mouse == null || pad.Length > 8 || mouse.Length > 8) return;
+                if (pad == null || mouse == null || pad.Length > VanillaBindings || mouse.Length > VanillaBindings) return;
                 // The row count is fixed when the menu is first extended. The guard above stops
                 // later calls, so a later count change does not alter it.
                 int extraCount = Effective();
@@ -1051,8 +1051,8 @@ namespace MultiAbilitySlots
             {
                 // Only lists that already hold the extras plus eight vanilla rows are relabelled.
                 // The extras sit in the first positions.
-                if (pad != null && pad.Length > 8 + i) pad[i] = SlotLabel(i);
-                if (mouse != null && mouse.Length > 8 + i) mouse[i] = SlotLabel(i);
+                if (pad != null && pad.Length > VanillaBindings + i) pad[i] = SlotLabel(i);
+                if (mouse != null && mouse.Length > VanillaBindings + i) mouse[i] = SlotLabel(i);
             }
         }
 
@@ -1122,8 +1122,8 @@ namespace MultiAbilitySlots
                 // larger count.
                 if (player.Abilities == null) player.Abilities = new List<GameObject>();
                 if (player.AbilityIcons == null) player.AbilityIcons = new List<Sprite>();
-                while (player.Abilities.Count > 3 + n) player.Abilities.RemoveAt(player.Abilities.Count - 1);
-                while (player.AbilityIcons.Count > 3 + n) player.AbilityIcons.RemoveAt(player.AbilityIcons.Count - 1);
+                while (player.Abilities.Count > VanillaAbilities + n) player.Abilities.RemoveAt(player.Abilities.Count - 1);
+                while (player.AbilityIcons.Count > VanillaAbilities + n) player.AbilityIcons.RemoveAt(player.AbilityIcons.Count - 1);
 
                 // Remote players get no device key, so only local players read the per-device
                 // picks.
@@ -1146,7 +1146,7 @@ namespace MultiAbilitySlots
                     // An icon without an ability object is skipped. A later slot pads the gap with
                     // null through SetListSlot.
                     if (namedSprite.associatedGameObject == null) continue;
-                    int slotIndex = 3 + i;
+                    int slotIndex = VanillaAbilities + i;
                     SetListSlot(player.Abilities, slotIndex, namedSprite.associatedGameObject);
                     SetListSlot(player.AbilityIcons, slotIndex, namedSprite.sprite);
                 }
@@ -1496,9 +1496,9 @@ namespace MultiAbilitySlots
                     state.RawAbilityCount = rawCount;
                     // Counts above three are lowered to three for the duration of SetPlayer and
                     // restored by RestoreMidGameSetPlayer.
-                    if (rawCount > 3)
+                    if (rawCount > VanillaAbilities)
                     {
-                        raw.SetValue(settings, 3);
+                        raw.SetValue(settings, VanillaAbilities);
                         state.ChangedRawAbilityCount = true;
                     }
                 }
@@ -1508,12 +1508,12 @@ namespace MultiAbilitySlots
             var circles = GetField<RectTransform[]>(selector, "Circles");
             // SetPlayer sees only the first three circles. The rest are hidden, and the full array
             // is kept in state.
-            if (circles != null && circles.Length > 3)
+            if (circles != null && circles.Length > VanillaAbilities)
             {
                 state.FullCircles = circles;
-                var vanillaCircles = new RectTransform[3];
-                for (int i = 0; i < 3; i++) vanillaCircles[i] = circles[i];
-                for (int i = 3; i < circles.Length; i++)
+                var vanillaCircles = new RectTransform[VanillaAbilities];
+                for (int i = 0; i < VanillaAbilities; i++) vanillaCircles[i] = circles[i];
+                for (int i = VanillaAbilities; i < circles.Length; i++)
                 {
                     if (circles[i] != null) circles[i].gameObject.SetActive(false);
                 }
@@ -1540,13 +1540,13 @@ namespace MultiAbilitySlots
             if (selector == null) return;
             Player player = GetField<Player>(selector, "player");
             // Only players with more than three abilities get extra rows.
-            if (player == null || player.Abilities == null || player.Abilities.Count <= 3) return;
+            if (player == null || player.Abilities == null || player.Abilities.Count <= VanillaAbilities) return;
             var circles = GetField<RectTransform[]>(selector, "Circles");
-            if (circles == null || circles.Length < 3 || circles[1] == null || circles[2] == null) return;
+            if (circles == null || circles.Length < VanillaAbilities || circles[1] == null || circles[2] == null) return;
 
             int total = player.Abilities.Count;
             var expanded = new RectTransform[total];
-            for (int i = 0; i < 3; i++) expanded[i] = circles[i];
+            for (int i = 0; i < VanillaAbilities; i++) expanded[i] = circles[i];
 
             // The third row's offset from the second is the step for extra rows. When those two
             // overlap, circleDistance pointing downward is used instead, or 60 when that is near
@@ -1559,7 +1559,7 @@ namespace MultiAbilitySlots
             }
             // Only the vertical size of the step feeds the lift.
             float stepMagnitude = Mathf.Abs(step.y);
-            for (int i = 3; i < total; i++)
+            for (int i = VanillaAbilities; i < total; i++)
             {
                 RectTransform circle = i < circles.Length ? circles[i] : null;
                 if (circle == null)
@@ -1601,13 +1601,13 @@ namespace MultiAbilitySlots
             if (follower == null) follower = selector.gameObject.AddComponent<MidGameRowFollower>();
             follower.Third = expanded[2];
             follower.ThirdImage = images != null && images.Length > 2 ? images[2] : null;
-            int extraCount = total - 3;
+            int extraCount = total - VanillaAbilities;
             follower.Extras = new RectTransform[extraCount];
             follower.ExtraImages = new Image[extraCount];
             for (int i = 0; i < extraCount; i++)
             {
-                follower.Extras[i] = expanded[3 + i];
-                follower.ExtraImages[i] = images != null && images.Length > 3 + i ? images[3 + i] : null;
+                follower.Extras[i] = expanded[VanillaAbilities + i];
+                follower.ExtraImages[i] = images != null && images.Length > VanillaAbilities + i ? images[VanillaAbilities + i] : null;
             }
         }
 
@@ -1662,21 +1662,21 @@ namespace MultiAbilitySlots
         static void PrepareMidGameSelector(MidGameAbilitySelect selector, Player player, RectTransform[] circles)
         {
             NamedSpriteList all = GetField<NamedSpriteList>(selector, "localAbilityIcons");
-            if (all == null || circles == null || circles.Length <= 3) return;
+            if (all == null || circles == null || circles.Length <= VanillaAbilities) return;
             int total = circles.Length;
 
             var oldImages = GetField<Image[]>(selector, "CircleImages");
             var oldXPos = GetField<int[]>(selector, "XPos");
             var newImages = new Image[total];
             var newXPos = new int[total];
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < VanillaAbilities; i++)
             {
                 newImages[i] = oldImages != null && oldImages.Length > i ? oldImages[i] : null;
                 // Missing vanilla columns default to 1.
                 newXPos[i] = oldXPos == null || oldXPos.Length <= i ? 1 : oldXPos[i];
             }
             Image stockFrame = oldImages != null && oldImages.Length > 2 ? oldImages[2] : null;
-            for (int i = 3; i < total; i++)
+            for (int i = VanillaAbilities; i < total; i++)
             {
                 newImages[i] = MatchingClonedCircleImage(circles[2], circles[i], stockFrame);
                 int index = 1;
@@ -1877,8 +1877,8 @@ namespace MultiAbilitySlots
             if (selector == null) return false;
             var player = GetField<Player>(selector, "player");
             var circles = GetField<RectTransform[]>(selector, "Circles");
-            return player != null && player.Abilities != null && player.Abilities.Count > 3
-                && circles != null && circles.Length > 3;
+            return player != null && player.Abilities != null && player.Abilities.Count > VanillaAbilities
+                && circles != null && circles.Length > VanillaAbilities;
         }
 
         internal static bool MoveMidGameRow(MidGameAbilitySelect selector, int direction)

@@ -82,9 +82,9 @@ namespace MultiAbilitySlots
                 keyboard ? "newBinding_keyboardMouse" : "newBinding_gamepad");
             // Eight or fewer entries means no extra rows, so vanilla handles it. With 10 entries,
             // extras = 2, and the first two entries are copied into the extra row.
-            if (vanilla == null || vanilla.Length <= 8) return true;
+            if (vanilla == null || vanilla.Length <= Rt.VanillaBindings) return true;
 
-            int extras = vanilla.Length - 8;
+            int extras = vanilla.Length - Rt.VanillaBindings;
             int key = Rt.GetBoxKey(box);
             // int.MinValue means the box has no key. Extras are then not stored, but playerInit is
             // still updated.
@@ -160,14 +160,14 @@ namespace MultiAbilitySlots
             var indicators = Rt.GetField<AbilityReadyIndicator[]>(slimeContToRevive, "AbilityReadyIndicators");
             // With three or fewer abilities, or too few indicators, nothing is hidden. __state
             // stays null and Postfix skips.
-            if (abilities == null || abilities.Count <= 3 || indicators == null || indicators.Length < abilities.Count) return;
+            if (abilities == null || abilities.Count <= Rt.VanillaAbilities || indicators == null || indicators.Length < abilities.Count) return;
 
             __state = new CloneState { Source = slimeContToRevive, Abilities = abilities, Indicators = indicators };
             var base3 = new List<AbilityMonoBehaviour>();
-            var ind3 = new AbilityReadyIndicator[3];
+            var ind3 = new AbilityReadyIndicator[Rt.VanillaAbilities];
             // Builds a new list and array rather than trimming, so the originals kept in __state
             // still hold the extras.
-            for (int i = 0; i < 3; i++) { base3.Add(abilities[i]); ind3[i] = indicators[i]; }
+            for (int i = 0; i < Rt.VanillaAbilities; i++) { base3.Add(abilities[i]); ind3[i] = indicators[i]; }
             Rt.SetField(slimeContToRevive, "abilities", base3);
             Rt.SetField(slimeContToRevive, "AbilityReadyIndicators", ind3);
         }
@@ -182,7 +182,7 @@ namespace MultiAbilitySlots
             Rt.SetField(slimeContToRevive, "AbilityReadyIndicators", __state.Indicators);
             if (__result != null)
             {
-                int extraCount = __state.Abilities.Count - 3;
+                int extraCount = __state.Abilities.Count - Rt.VanillaAbilities;
                 Rt.AddExtrasToClone(__result, __state.Source, player, __state.Indicators, extraCount);
             }
         }

@@ -13,8 +13,8 @@ namespace MultiAbilitySlots
         /// <summary>
         /// One entry per vanilla slot, so always three.
         /// </summary>
-        internal Vector3[]                 VanillaScales = new Vector3[3];
-        internal float[]                   Targets = new float[3];
+        internal Vector3[]                 VanillaScales = new Vector3[Rt.VanillaAbilities];
+        internal float[]                   Targets = new float[Rt.VanillaAbilities];
         internal float                     SignedSpacing;
     }
 
