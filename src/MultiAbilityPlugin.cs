@@ -32,8 +32,8 @@ namespace MultiAbilitySlots
 
             // Range 1 to 6. The default of 4 gives 7 abilities in total.
             Cfg.Extra = Config.Bind("General", "ExtraAbilities", 4,
-                new ConfigDescription("How many abilities to add on top of the vanilla three (1 to "
-                                      + 6 + "). You can also change this in-game with the "
+                new ConfigDescription("How many abilities to add on top of the vanilla three (1 to 6). "
+                                      + "You can also change this in-game with the "
                                       + "on-screen panel or F7 / F8. Online matches are always limited to 1 extra ability.",
                                       new AcceptableValueRange<int>(1, 6)));
             Cfg.HudColumns = Config.Bind("HUD", "IndicatorColumns", 3,

@@ -826,10 +826,10 @@ namespace MultiAbilitySlots
             {
                 // Keyboard slot 0 is the middle mouse button. Slots 1 to 5 use KeyboardDefaults,
                 // so slot 2 is F. Slots past 5 have no default.
-                if (slot == 0) return Mouse.current != null ? (InputControl)Mouse.current.middleButton : null;
+                if (slot == 0) return Mouse.current != null ? Mouse.current.middleButton : null;
                 Keyboard kb = Keyboard.current;
                 int idx = slot - 1;
-                return kb != null && idx >= 0 && idx < KeyboardDefaults.Length ? (InputControl)kb[KeyboardDefaults[idx]] : null;
+                return kb != null && idx >= 0 && idx < KeyboardDefaults.Length ? kb[KeyboardDefaults[idx]] : null;
             }
             if (pad == null) return null;
             // Pad defaults exist for slots 0 to 5 only.
@@ -1639,7 +1639,7 @@ namespace MultiAbilitySlots
 
         // Finds the clone's icon image: its first child's image, else the image matching sourceImage by order,
         // else its own image, else the first image under it
-        static UnityEngine.UI.Image MatchingClonedCircleImage(RectTransform sourceCircle, RectTransform cloneCircle, Image sourceImage)
+        static Image MatchingClonedCircleImage(RectTransform sourceCircle, RectTransform cloneCircle, Image sourceImage)
         {
             if (sourceCircle == null || cloneCircle == null) return null;
             if (cloneCircle.childCount > 0)
@@ -1647,14 +1647,14 @@ namespace MultiAbilitySlots
                 Image firstChild = cloneCircle.GetChild(0).GetComponent<Image>();
                 if (firstChild != null) return firstChild;
             }
-            var sources = sourceCircle.GetComponentsInChildren<UnityEngine.UI.Image>(true);
-            var targets = cloneCircle.GetComponentsInChildren<UnityEngine.UI.Image>(true);
+            var sources = sourceCircle.GetComponentsInChildren<Image>(true);
+            var targets = cloneCircle.GetComponentsInChildren<Image>(true);
             if (sourceImage != null)
             {
                 int count = Math.Min(sources.Length, targets.Length);
                 for (int i = 0; i < count; i++) if (sources[i] == sourceImage) return targets[i];
             }
-            Image own = cloneCircle.GetComponent<UnityEngine.UI.Image>();
+            Image own = cloneCircle.GetComponent<Image>();
             if (own != null) return own;
             return targets.Length == 0 ? null : targets[0];
         }

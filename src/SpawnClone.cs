@@ -29,7 +29,7 @@ namespace MultiAbilitySlots
         internal sealed class BindingState
         {
             internal Player Player;
-            internal UnityEngine.InputSystem.InputControl[] Canonical;
+            internal InputControl[] Canonical;
         }
 
         private static void Prefix(KeyBindButton __instance, Player player,
